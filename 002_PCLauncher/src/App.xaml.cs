@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PCLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
