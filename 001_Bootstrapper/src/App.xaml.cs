@@ -21,7 +21,7 @@ namespace Bootstrapper
         /// <summary>解压出来的 NSIS 安装器落地路径；安装完成后在 RunAutoAsync / OnStartup 中删除。</summary>
         public static string SetupExePath { get; private set; } = string.Empty;
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             // Both handlers are attached before any extraction work, so an unexpected exception
             // during startup is still shown to the user. They only display the message and do not
@@ -120,9 +120,9 @@ namespace Bootstrapper
             {
                 if (MainWindow.DataContext is ViewModels.InstallerViewModel vm)
                 {
-                    // Blocks on the unattended install. The setup's exit code becomes the process
+                    // Awaits the unattended install. The setup's exit code becomes the process
                     // exit code after the extracted setup program is deleted.
-                    int code = vm.RunAutoAsync().GetAwaiter().GetResult();
+                    int code = await vm.RunAutoAsync();
                     TryDeleteFileQuietly(SetupExePath);
                     Current.Shutdown(code);
                 }

@@ -1537,7 +1537,7 @@ namespace PCLauncher.ViewModels
                         if (status2 != LauncherSelfUpdater.Status.Updated)
                             throw new InvalidOperationException(reason2);
                     },
-                    keepOpenOnAccept: false);
+                    promptOnly: false);
                 var win = new Views.UpdateWindow(vm);
                 App.AttachDialogOwner(win);
                 // Modal, so startup waits here until the player accepts, declines or the update
@@ -2200,7 +2200,7 @@ namespace PCLauncher.ViewModels
                 _remote.Latest.ForceUpdate,
                 notes,
                 (_, _, _) => Task.CompletedTask, // 游戏更新的实际下载由调用方触发
-                keepOpenOnAccept: true);
+                promptOnly: true);
             var win = new Views.UpdateWindow(vm);
             App.AttachDialogOwner(win);
             win.ShowDialog();

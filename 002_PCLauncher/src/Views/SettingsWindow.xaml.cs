@@ -72,6 +72,11 @@ namespace PCLauncher.Views
             TxtDownloadLimit.Text = cfg.DownloadLimitKBps.ToString();
             TxtReservedDisk.Text = cfg.ReservedDiskSpaceMB.ToString();
             TxtDownloadThreads.Text = cfg.DownloadThreads.ToString();
+            foreach (var obj in CmbProxyMode.Items)
+                if (obj is ComboBoxItem item && item.Tag as string == cfg.ProxyMode) { CmbProxyMode.SelectedItem = item; break; }
+            TxtProxyAddress.Text = cfg.ProxyAddress;
+            TxtProxyUser.Text = cfg.ProxyUser;
+            TxtProxyPass.Password = cfg.ProxyPass ?? "";
             // This is the only call, so the migrate lock reflects the download state at the moment
             // the window opens.
             ApplyDownloadPathLock();
