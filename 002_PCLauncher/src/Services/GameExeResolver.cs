@@ -9,7 +9,7 @@ namespace PCLauncher.Services
 {
     /// <summary>
     /// 定位游戏主程序与安装根目录。游戏是 Unity 程序：X.exe 旁有 X_Data 目录。
-    /// 安装根下的游戏子目录名为 GameDir（默认 Game）；ResolveBrowseRoot 与 GameDirFullPath 互逆。
+    /// 安装根即游戏目录，通常是 &lt;启动器目录&gt;\&lt;GameDir&gt;（默认 Game）；ResolveBrowseRoot 与 GameDirFullPath 互逆。
     /// </summary>
     public static class GameExeResolver
     {
@@ -79,20 +79,19 @@ namespace PCLauncher.Services
         public static string InstallRootFromExe(string exePath, LauncherConfig cfg) =>
             Normalize(Path.GetDirectoryName(Path.GetFullPath(exePath)));
 
-        /// <summary>玩家在对话框里选的目录 → 安装根：选中的是 GameDir 本身时取其上级。</summary>
+        /// <summary>玩家在对话框里选的目录 → 安装根：末段不是 GameDir 时在其下补上 GameDir。</summary>
         public static string ResolveBrowseRoot(string selected, LauncherConfig cfg)
         {
             if (string.IsNullOrWhiteSpace(selected)) return "";
             string full = Normalize(selected);
-            string parent = Path.GetDirectoryName(full);
-            if (!string.IsNullOrEmpty(parent) && string.Equals(Path.GetFileName(full), GetGameDir(cfg), StringComparison.OrdinalIgnoreCase))
-                return Normalize(parent);
-            return full;
+            return string.Equals(Path.GetFileName(full), GetGameDir(cfg), StringComparison.OrdinalIgnoreCase)
+                ? full
+                : Path.Combine(full, GetGameDir(cfg));
         }
 
-        /// <summary>安装根下的游戏目录全路径（ResolveBrowseRoot 的逆）。</summary>
+        /// <summary>安装根对应的游戏目录全路径（游戏就装在安装根里）；再经 ResolveBrowseRoot 得回同一安装根。</summary>
         public static string GameDirFullPath(string root, LauncherConfig cfg) =>
-            string.IsNullOrWhiteSpace(root) ? "" : Path.Combine(Normalize(root), GetGameDir(cfg));
+            string.IsNullOrWhiteSpace(root) ? "" : Normalize(root);
 
         public static bool IsDriveRoot(string path)
         {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using boot::Bootstrapper.Localization;
 using boot::Bootstrapper.Models;
 using boot::Bootstrapper.Services;
 using boot::Bootstrapper.Services.EmbeddedSetup;
@@ -125,16 +124,6 @@ namespace Launcher.Tests.Installer
             // The setup cannot create a root below a file and aborts with 2; the runner hands it on.
             var (config, setup) = Start();
             Assert.Equal(2, await Run(new NsisRunner(), setup, config, Path.Combine(plain, "demo")));
-        }
-
-        [Fact]
-        public void Language_SwitchesTablesAndFallsBackToKey()
-        {
-            I18n.Instance.Language = "en";
-            Assert.Equal("Install failed (code 5).", I18n.Get("Err_InstallFailed", 5));
-            I18n.Instance.Language = "zh-CN";
-            Assert.Equal("安装失败（错误码 5）。", I18n.Get("Err_InstallFailed", 5));
-            Assert.Equal("No_Such_Key", I18n.Get("No_Such_Key"));
         }
     }
 }

@@ -27,13 +27,13 @@ namespace Launcher.Tests.Services
             Assert.Equal(Path.Combine("Game", "bin", "X.exe"), GameExeResolver.FindRelative(root, cfg));
             Assert.Equal(game, GameExeResolver.InstallRootFromExe(exe, cfg));
 
-            // 选中游戏目录本身时取其上级；GameDirFullPath 反过来
-            Assert.Equal(root, GameExeResolver.ResolveBrowseRoot(Path.Combine(root, "Game"), cfg));
-            Assert.Equal(Path.Combine(root, "Game"), GameExeResolver.GameDirFullPath(root, cfg));
-            Assert.Equal(game, GameExeResolver.ResolveBrowseRoot(GameExeResolver.GameDirFullPath(game, cfg), cfg));
+            // 选中的目录下补 GameDir，已是 GameDir 时原样；GameDirFullPath 显示的路径再解析回同一安装根
+            string gameRoot = Path.Combine(root, "Game");
+            Assert.Equal(gameRoot, GameExeResolver.ResolveBrowseRoot(root, cfg));
+            Assert.Equal(gameRoot, GameExeResolver.ResolveBrowseRoot(gameRoot + Path.DirectorySeparatorChar, cfg));
+            Assert.Equal(gameRoot, GameExeResolver.ResolveBrowseRoot(GameExeResolver.GameDirFullPath(gameRoot, cfg), cfg));
             cfg.GameDir = "MyGame";
-            Assert.Equal(Path.Combine(root, "Game"), GameExeResolver.ResolveBrowseRoot(Path.Combine(root, "Game") + Path.DirectorySeparatorChar, cfg));
-            Assert.Equal(root, GameExeResolver.ResolveBrowseRoot(GameExeResolver.GameDirFullPath(root, cfg), cfg));
+            Assert.Equal(Path.Combine(gameRoot, "MyGame"), GameExeResolver.ResolveBrowseRoot(gameRoot, cfg));
 
             foreach (var name in new[] { "backup", "_download", "Game_staging", "package_version.json", "PCLauncher.exe" })
                 Assert.True(GameExeResolver.IsReservedInstallName(name), name);
