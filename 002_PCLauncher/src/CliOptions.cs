@@ -4,8 +4,8 @@ namespace PCLauncher
 {
     /// <summary>
     /// 启动参数：--minimized --skip-update --repair --qa --install-root=PATH，
-    /// 以及自更新脚本使用的 --self-update-verify --self-update-expect=N --check-self-update。
-    /// 不认识的参数忽略。
+    /// 以及自更新脚本使用的 --self-update-verify --self-update-expect=N。
+    /// 不认识的参数忽略（--check-self-update 只由 LauncherSelfUpdater 在重启参数里剥掉）。
     /// </summary>
     public sealed class CliOptions
     {
@@ -17,7 +17,6 @@ namespace PCLauncher
         public bool SelfUpdateVerify { get; private set; }
         /// <summary>null = 未给或不是数字（此时校验不通过）。</summary>
         public int? SelfUpdateExpect { get; private set; }
-        public bool CheckSelfUpdate { get; private set; }
 
         public static CliOptions Parse(string[] args)
         {
@@ -36,7 +35,6 @@ namespace PCLauncher
                     case "--install-root": o.InstallRootOverride = value.Length > 0 ? value : null; break;
                     case "--self-update-verify": o.SelfUpdateVerify = true; break;
                     case "--self-update-expect": o.SelfUpdateExpect = int.TryParse(value, out var n) ? n : null; break;
-                    case "--check-self-update": o.CheckSelfUpdate = true; break;
                 }
             }
             return o;

@@ -3,35 +3,43 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
-using System.Text;
 
 namespace Bootstrapper.Localization
 {
     /// <summary>
-    /// 界面文案：每种语言一张内嵌表 Strings.&lt;lang&gt;.txt（Key=Value，# 开头为注释，\n 为换行）。
-    /// 缺少的键原样返回键名。
+    /// 界面文字表：内嵌的 Strings.zh-CN.txt / Strings.en.txt（每行 Key=Value，\n 表示换行，# 开头为注释）。
+    /// XAML 用 {Binding [Key], Source={x:Static loc:I18n.Instance}}，代码用 I18n.Get。
     /// </summary>
     public sealed class I18n : INotifyPropertyChanged
     {
         public static I18n Instance { get; } = new I18n();
 
-        private readonly Dictionary<string, Dictionary<string, string>> _tables = new Dictionary<string, Dictionary<string, string>>();
-        private string _language = CultureInfo.CurrentUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase) ? "zh-CN" : "en";
+        private Dictionary<string, string> _table = new Dictionary<string, string>();
+        private string _language = "";
 
-        public event PropertyChangedEventHandler? PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
 
+        private I18n()
+        {
+            Language = "";
+        }
+
+        /// <summary>zh-CN 或 en；空值跟随系统界面语言。</summary>
         public string Language
         {
             get => _language;
             set
             {
-                _language = value;
+                string lang = string.IsNullOrWhiteSpace(value) ? CultureInfo.CurrentUICulture.Name : value;
+                _language = lang.StartsWith("zh", StringComparison.OrdinalIgnoreCase) ? "zh-CN" : "en";
+                _table = Load(_language);
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
             }
         }
 
-        public string this[string key] => Table(_language).TryGetValue(key, out var v) ? v : key;
+        /// <summary>缺失的键原样返回。</summary>
+        public string this[string key] => key != null && _table.TryGetValue(key, out var v) ? v : key;
 
         public static string Get(string key, params object[] args)
         {
@@ -39,24 +47,21 @@ namespace Bootstrapper.Localization
             return args == null || args.Length == 0 ? text : string.Format(text, args);
         }
 
-        private Dictionary<string, string> Table(string lang)
+        private static Dictionary<string, string> Load(string lang)
         {
-            if (_tables.TryGetValue(lang, out var table)) return table;
-            table = new Dictionary<string, string>();
-            using (var s = typeof(I18n).Assembly.GetManifestResourceStream("Bootstrapper.Localization.Strings." + lang + ".txt"))
+            var table = new Dictionary<string, string>(StringComparer.Ordinal);
+            using var s = typeof(I18n).Assembly.GetManifestResourceStream($"Bootstrapper.Localization.Strings.{lang}.txt");
+            if (s == null) return table;
+            using var reader = new StreamReader(s);
+            string line;
+            while ((line = reader.ReadLine()) != null)
             {
-                if (s != null)
-                {
-                    var reader = new StreamReader(s, Encoding.UTF8);
-                    for (string line; (line = reader.ReadLine()) != null;)
-                    {
-                        int eq = line.IndexOf('=');
-                        if (line.StartsWith("#") || eq <= 0) continue;
-                        table[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Replace("\\n", "\n");
-                    }
-                }
+                if (line.Length == 0 || line[0] == '#') continue;
+                int eq = line.IndexOf('=');
+                if (eq <= 0) continue;
+                table[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Replace("\\n", "\n");
             }
-            return _tables[lang] = table;
+            return table;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Launcher.Tests.App
             var o = CliOptions.Parse(new[]
             {
                 "--minimized", "--skip-update", "--repair", "--QA", "--install-root=\"D:\\Games X\"",
-                "--self-update-verify", "--self-update-expect=42", "--check-self-update"
+                "--self-update-verify", "--self-update-expect=42"
             });
             Assert.True(o.Minimized);
             Assert.True(o.SkipUpdate);
@@ -20,7 +20,6 @@ namespace Launcher.Tests.App
             Assert.Equal("D:\\Games X", o.InstallRootOverride);
             Assert.True(o.SelfUpdateVerify);
             Assert.Equal(42, o.SelfUpdateExpect);
-            Assert.True(o.CheckSelfUpdate);
         }
 
         // An unreadable expected code must stay null, or a missing manifest (code 0) would pass the verify run.
