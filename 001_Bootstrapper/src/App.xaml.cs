@@ -4,7 +4,8 @@
  * missing agreement and privacy links from a sidecar text file. It then opens MainWindow bound to
  * that configuration. Any failure before the window exists shows a message and ends the process
  * with exit code 1. With "-auto" as the first argument and not in uninstall mode, it runs an
- * unattended install, deletes the extracted setup and exits with the setup's exit code.
+ * unattended install and exits with the setup's exit code. The extracted setup and its folder are
+ * deleted when the installer exits.
  */
 using System;
 using System.IO;
@@ -18,7 +19,7 @@ namespace Bootstrapper
 {
     public partial class App : Application
     {
-        /// <summary>解压出来的 NSIS 安装器落地路径；安装完成后在 RunAutoAsync / OnStartup 中删除。</summary>
+        /// <summary>解压出来的 NSIS 安装器落地路径；程序退出时在 OnExit 中连同其临时目录删除。</summary>
         public static string SetupExePath { get; private set; } = string.Empty;
 
         protected override async void OnStartup(StartupEventArgs e)
@@ -121,13 +122,25 @@ namespace Bootstrapper
                 if (MainWindow.DataContext is ViewModels.InstallerViewModel vm)
                 {
                     // Awaits the unattended install. The setup's exit code becomes the process
-                    // exit code after the extracted setup program is deleted.
+                    // exit code.
                     int code = await vm.RunAutoAsync();
-                    TryDeleteFileQuietly(SetupExePath);
                     Current.Shutdown(code);
                 }
                 return;
             }
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            DeleteUnpackedSetup();
+            base.OnExit(e);
+        }
+
+        /// <summary>Every exit after unpacking, a crash included, removes the setup and the lp_setup_* folder it was unpacked into.</summary>
+        private static void DeleteUnpackedSetup()
+        {
+            TryDeleteFileQuietly(SetupExePath);
+            try { Directory.Delete(Path.GetDirectoryName(SetupExePath)); } catch { /* 未解压或仍被占用 */ }
         }
 
         private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -138,6 +151,7 @@ namespace Bootstrapper
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             MessageBox.Show("App error: " + e.ExceptionObject.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            if (e.IsTerminating) DeleteUnpackedSetup();
         }
 
         /// <summary>静默清理临时 NSIS 安装器，失败不抛出。</summary>

@@ -10,7 +10,10 @@ namespace Bootstrapper
         public MainWindow(InstallerConfig config)
         {
             InitializeComponent();
-            DataContext = new InstallerViewModel(config);
+            var vm = new InstallerViewModel(config);
+            DataContext = vm;
+            // Alt+F4 and the taskbar follow the ✕ button's rule: no closing while the setup runs.
+            Closing += (_, e) => e.Cancel = !vm.CloseCommand.CanExecute(null);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();

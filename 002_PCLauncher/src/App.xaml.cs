@@ -39,15 +39,18 @@ namespace PCLauncher
         public static string GameDisplayName =>
             string.IsNullOrWhiteSpace(CurrentChannel?.DisplayName) ? I18n.Get("App_Title") : CurrentChannel.DisplayName;
 
-        /// <summary>弹窗的所有者：当前激活的已显示窗口，否则可见的主窗口；都没有则不设。</summary>
+        /// <summary>弹窗的所有者：当前激活的已显示窗口，否则可见的主窗口（最小化的不算）；都没有则不设，弹窗屏幕居中。</summary>
         public static void AttachDialogOwner(Window w)
         {
             var app = Current;
             if (app == null) return;
-            var owner = app.Windows.OfType<Window>().FirstOrDefault(x => x != w && x.IsActive && x.IsVisible);
-            if (owner == null && app.MainWindow != null && app.MainWindow != w && app.MainWindow.IsVisible)
+            // A minimized window stays IsVisible but would hide the dialog with it.
+            bool Shown(Window x) => x != w && x.IsVisible && x.WindowState != WindowState.Minimized;
+            var owner = app.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive && Shown(x));
+            if (owner == null && app.MainWindow != null && Shown(app.MainWindow))
                 owner = app.MainWindow;
             if (owner != null) w.Owner = owner;
+            else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
 
         /// <summary>登录成功：开始本账号的遥测会话（心跳 + 激活）。</summary>
@@ -134,7 +137,7 @@ namespace PCLauncher
             switch (cmd.Kind)
             {
                 case PlayerCommandKind.Dialog:
-                    PromptWindow.Show(null, cmd.Message);
+                    PromptWindow.Show(GameDisplayName, cmd.Message);
                     break;
                 case PlayerCommandKind.UserLogout:
                 case PlayerCommandKind.GameRoleLogout:

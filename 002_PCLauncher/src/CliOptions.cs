@@ -1,5 +1,3 @@
-using System;
-
 namespace PCLauncher
 {
     /// <summary>
@@ -21,11 +19,11 @@ namespace PCLauncher
         public static CliOptions Parse(string[] args)
         {
             var o = new CliOptions();
-            foreach (var a in args ?? Array.Empty<string>())
+            foreach (var a in args)
             {
                 int eq = a.IndexOf('=');
                 string name = (eq < 0 ? a : a.Substring(0, eq)).Trim().ToLowerInvariant();
-                string value = eq < 0 ? "" : a.Substring(eq + 1).Trim().Trim('"');
+                string value = eq < 0 ? "" : a.Substring(eq + 1).Trim();
                 switch (name)
                 {
                     case "--minimized": o.Minimized = true; break;

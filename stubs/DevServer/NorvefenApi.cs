@@ -1,10 +1,15 @@
 // Stand-in for the Norvefen account web API (login, register, phone-code login, role report) and
 // the launcher's telemetry endpoints (heartbeat, install activation, DOT); not part of the product.
 // Accounts, sessions and phone codes live in memory. Sent passwords are unwrapped per the
-// launcher's EncryptPwd rule; signs are not checked (the stand-in has no app key).
+// launcher's EncryptPwd rule; signs are not checked (the stand-in has no app key). A telemetry form
+// that lacks a field the launcher always sends is refused; a heartbeat is answered with
+// <root>/heart/<user_id>.json when that file exists (a player command), else {"code":0}.
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace DevServer
 {
@@ -16,6 +21,9 @@ namespace DevServer
         public ConcurrentDictionary<string, string> PhoneCodes { get; } = new ConcurrentDictionary<string, string>();
         /// <summary>Signed-in sessions: session id → uid.</summary>
         public ConcurrentDictionary<string, string> Sessions { get; } = new ConcurrentDictionary<string, string>();
+        /// <summary>Each account's uid (user name or phone → uid), given on its first sign-in.</summary>
+        public ConcurrentDictionary<string, string> Uids { get; } = new ConcurrentDictionary<string, string>();
+        private int _lastUid = 10000;
 
         partial void RegisterApi()
         {
@@ -51,8 +59,22 @@ namespace DevServer
             Api["/v2023/web/role/login"] = r =>
                 Sessions.TryGetValue(Field(r, "sessionid"), out var uid) && uid == Field(r, "uid")
                     ? "{\"error_code\":0,\"error_message\":\"\"}" : Error(1007, "会话无效");
-            foreach (var path in new[] { "/wap/heart", "/web/installLog.php", "/pcweb/log/dot" })
-                Api[path] = r => "{\"code\":0}";
+            Api["/wap/heart"] = r =>
+            {
+                string? missing = Missing(r, "appid", "user_id", "time", "sign");
+                if (missing != null) return missing;
+                string command = Path.Combine(Root, "heart", Path.GetFileName(Field(r, "user_id")) + ".json");
+                return File.Exists(command) ? File.ReadAllText(command) : "{\"code\":0}";
+            };
+            Api["/web/installLog.php"] = r => Missing(r, "game_id", "time", "sign") ?? "{\"code\":0}";
+            Api["/pcweb/log/dot"] = r => Missing(r, "appid", "event", "time", "sign") ?? "{\"code\":0}";
+        }
+
+        /// <summary>The refusal for a form that lacks one of the fields; null when all are there.</summary>
+        private static string? Missing(RequestRecord r, params string[] fields)
+        {
+            string? lack = fields.FirstOrDefault(f => Field(r, f).Length == 0);
+            return lack == null ? null : "{\"code\":1,\"msg\":\"missing " + lack + "\"}";
         }
 
         private static string Field(RequestRecord r, string name) => r.Form.TryGetValue(name, out var v) ? v : "";
@@ -69,10 +91,10 @@ namespace DevServer
             return n < 4 ? body.Substring(0, n) : body.Substring(0, 3) + body.Substring(8);
         }
 
-        /// <summary>Opens a session for the account (uid fixed per name) and answers as the login paths do.</summary>
+        /// <summary>Opens a session for the account (its own uid, kept in Uids) and answers as the login paths do.</summary>
         private string SignIn(string uname)
         {
-            string uid = (10000 + (uname.GetHashCode() & 0xFFFFF)).ToString(), sid = "S" + Guid.NewGuid().ToString("N");
+            string uid = Uids.GetOrAdd(uname, _ => Interlocked.Increment(ref _lastUid).ToString()), sid = "S" + Guid.NewGuid().ToString("N");
             Sessions[sid] = uid;
             return "{\"error_code\":0,\"error_message\":\"\",\"session_id\":\"" + sid + "\",\"data\":{\"uid\":" + uid
                 + ",\"uname\":" + Json(uname) + ",\"token\":\"T" + Guid.NewGuid().ToString("N") + "\"}}";

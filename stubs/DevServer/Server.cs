@@ -1,6 +1,7 @@
 // Stand-in for the launcher's servers (not part of the product). Static files from a folder, with
-// HEAD and single byte ranges (206, or 416 with "Content-Range: bytes */N"), plus API paths that
-// partial class files register in Api. Every request is recorded in Requests for tests.
+// HEAD and single byte ranges (206, or 416 with "Content-Range: bytes */N"; a Range it cannot serve,
+// such as several ranges or an end before its start, is ignored: 200 with the whole file), plus API
+// paths that partial class files register in Api. Every request is recorded in Requests for tests.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -122,13 +123,15 @@ namespace DevServer
             long len = data.Length, start = 0, end = len - 1;
             int status = 200;
             res.AddHeader("Accept-Ranges", "bytes");
-            if (rec.Range != null && rec.Range.StartsWith("bytes="))
+            var parts = rec.Range != null && rec.Range.StartsWith("bytes=") ? rec.Range.Substring(6).Split('-') : new string[0];
+            long first = -1, last = -1;
+            if (parts.Length == 2 && (parts[0].Length > 0 || parts[1].Length > 0)
+                && (parts[0].Length == 0 || long.TryParse(parts[0], out first)) && (parts[1].Length == 0 || long.TryParse(parts[1], out last))
+                && (first < 0 || last < 0 || first <= last))
             {
-                var parts = rec.Range.Substring(6).Split('-');
-                if (parts[0].Length > 0) start = long.Parse(parts[0]);
-                else start = len - long.Parse(parts[1]);
-                if (parts[0].Length > 0 && parts[1].Length > 0) end = Math.Min(long.Parse(parts[1]), len - 1);
-                if (start < 0 || start >= len)
+                start = first >= 0 ? first : Math.Max(0, len - last);
+                if (first >= 0 && last >= 0) end = Math.Min(last, len - 1);
+                if (start >= len)
                 {
                     res.AddHeader("Content-Range", "bytes */" + len);
                     Send(res, 416, "text/plain", new byte[0]);

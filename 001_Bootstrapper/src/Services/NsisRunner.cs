@@ -8,7 +8,7 @@ namespace Bootstrapper.Services
 {
     /// <summary>
     /// 静默运行 NSIS 安装包：/S /DESKTOP /QUICKLAUNCH /EULA /LOG，/D= 必须放最后且不加引号。
-    /// 运行期间按目标目录已写入字节数 / 安装大小估算进度（结束前不到 1）。
+    /// 运行期间按目标目录比开始时多出的字节数 / 安装大小估算进度（结束前不到 1；在后台线程统计，修复安装不会一开始就满）。
     /// </summary>
     public sealed class NsisRunner : INotifyPropertyChanged
     {
@@ -35,6 +35,7 @@ namespace Bootstrapper.Services
             string args = $"/S /DESKTOP={(desktopShortcut ? 1 : 0)} /QUICKLAUNCH={(quickLaunch ? 1 : 0)} " +
                           $"/EULA={(agreeEula ? 1 : 0)} /LOG=\"{logPath}\" /D={launcherRoot}";
             AppendLog(logPath, "start: \"" + setupExe + "\" " + args);
+            long before = await Task.Run(() => DirSize(launcherRoot));
             Process p;
             try { p = Process.Start(new ProcessStartInfo(setupExe, args) { UseShellExecute = false, CreateNoWindow = true }); }
             catch (Exception ex)
@@ -48,9 +49,12 @@ namespace Bootstrapper.Services
                 _process = p;
                 while (true)
                 {
+                    // A Cancel() that came while the size above was measured had no process to kill.
+                    if (_cancelled) Cancel();
                     // Measured once more after exit, so the last value counts every written byte.
                     bool exited = p.HasExited;
-                    Progress = Math.Min(DirSize(launcherRoot) / (double)Math.Max(installSizeBytes, 1), 0.99);
+                    long grown = await Task.Run(() => DirSize(launcherRoot)) - before;
+                    Progress = Math.Min(Math.Max(grown, 0) / (double)Math.Max(installSizeBytes, 1), 0.99);
                     if (exited) break;
                     await Task.Delay(300);
                 }

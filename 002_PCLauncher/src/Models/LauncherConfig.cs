@@ -54,6 +54,8 @@ namespace PCLauncher.Models
         public string? HeartbeatUrl { get; set; }
         public string? ActivationUrl { get; set; }
         public string? DotUrl { get; set; }
+        /// <summary>Norvefen 账户服务器（空 = 内置主机）。</summary>
+        public string? NorvefenApiHost { get; set; }
 
         // ---- 目录 ----
         /// <summary>安装目录名/注册表名后缀；空时用 ChannelId。</summary>

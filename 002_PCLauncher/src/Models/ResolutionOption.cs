@@ -29,9 +29,13 @@ namespace PCLauncher.Models
             return fit.Count > 0 ? fit : all;
         }
 
-        /// <summary>配置里的分辨率；列表中没有时取第一项（最大档）。</summary>
-        public static ResolutionOption Pick(IList<ResolutionOption> list, LauncherConfig cfg) =>
-            list.FirstOrDefault(o => o.Width == cfg.ScreenWidth && o.Height == cfg.ScreenHeight) ?? list.FirstOrDefault();
+        /// <summary>配置里的分辨率；列表中没有时取第一项（最大档）并写入配置，游戏按显示的档位启动。</summary>
+        public static ResolutionOption Pick(IList<ResolutionOption> list, LauncherConfig cfg)
+        {
+            var pick = list.FirstOrDefault(o => o.Width == cfg.ScreenWidth && o.Height == cfg.ScreenHeight);
+            if (pick == null) (pick = list.FirstOrDefault())?.ApplyTo(cfg);
+            return pick;
+        }
     }
 
     /// <summary>图形 API 选项：Key 存进配置，Display 显示。</summary>

@@ -22,7 +22,11 @@ namespace PCLauncher.Services
             "package_version.json", "game_runtime_config.json", "backup", "_download", "Game_staging", "_update",
             "_prereq", "_state", "logs", "cache", "Skins", "launcher_config.json", "user_config.json",
             "launcher_manifest.json", "self_update_guard.txt", "install_param.json", "uninst.exe", "UninstAssets",
-            "PCLauncher.exe", "PCLauncher.exe.config",
+            "PCLauncher.exe", "PCLauncher.exe.config", "PCLauncher.pdb", "Assets",
+            // 构建放在 exe 旁的依赖
+            "Microsoft.Bcl.AsyncInterfaces.dll", "System.Buffers.dll", "System.Memory.dll", "System.Numerics.Vectors.dll",
+            "System.Runtime.CompilerServices.Unsafe.dll", "System.Text.Encodings.Web.dll", "System.Text.Json.dll",
+            "System.Threading.Tasks.Extensions.dll", "System.ValueTuple.dll",
         };
 
         public static string GetGameDir(LauncherConfig cfg) =>
@@ -79,11 +83,13 @@ namespace PCLauncher.Services
         public static string InstallRootFromExe(string exePath, LauncherConfig cfg) =>
             Normalize(Path.GetDirectoryName(Path.GetFullPath(exePath)));
 
-        /// <summary>玩家在对话框里选的目录 → 安装根：末段不是 GameDir 时在其下补上 GameDir。</summary>
+        /// <summary>玩家在对话框里选的目录 → 安装根：末段不是 GameDir 时在其下补上 GameDir；无法解析的路径给 ""。</summary>
         public static string ResolveBrowseRoot(string selected, LauncherConfig cfg)
         {
             if (string.IsNullOrWhiteSpace(selected)) return "";
-            string full = Normalize(selected);
+            string full;
+            try { full = Normalize(selected); }
+            catch { return ""; }
             return string.Equals(Path.GetFileName(full), GetGameDir(cfg), StringComparison.OrdinalIgnoreCase)
                 ? full
                 : Path.Combine(full, GetGameDir(cfg));

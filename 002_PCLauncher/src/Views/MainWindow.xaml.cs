@@ -86,7 +86,7 @@ namespace PCLauncher.Views
             _tray.SettingsRequested += () => { ShowMainWindow(); _vm.SettingsCommand.Execute(null); };
             _tray.ExitRequested += () => { _forceClose = true; Close(); };
 
-            _vm.PropertyChanged += (_, e) =>
+            System.ComponentModel.PropertyChangedEventHandler onVmChanged = (_, e) =>
             {
                 if (e.PropertyName == nameof(MainViewModel.BackgroundVideoPath))
                 {
@@ -127,6 +127,9 @@ namespace PCLauncher.Views
                     TryFadeToIncomingBackground();
                 }
             };
+            _vm.PropertyChanged += onVmChanged;
+            // The view model's constructor may already have set a skin's video, before this handler existed.
+            onVmChanged(_vm, new System.ComponentModel.PropertyChangedEventArgs(nameof(MainViewModel.BackgroundVideoPath)));
 
             // The hook needs the native window handle, which exists only from SourceInitialized
             // on, not in the constructor.

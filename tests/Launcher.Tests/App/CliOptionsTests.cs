@@ -10,7 +10,7 @@ namespace Launcher.Tests.App
         {
             var o = CliOptions.Parse(new[]
             {
-                "--minimized", "--skip-update", "--repair", "--QA", "--install-root=\"D:\\Games X\"",
+                "--minimized", "--skip-update", "--repair", "--QA", "--install-root=D:\\Games X",
                 "--self-update-verify", "--self-update-expect=42"
             });
             Assert.True(o.Minimized);
@@ -31,7 +31,6 @@ namespace Launcher.Tests.App
             Assert.Null(o.InstallRootOverride);
             Assert.False(o.Minimized);
             Assert.False(o.Repair);
-            Assert.Null(CliOptions.Parse(null).SelfUpdateExpect);
         }
     }
 }

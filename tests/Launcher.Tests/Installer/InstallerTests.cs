@@ -66,13 +66,17 @@ namespace Launcher.Tests.Installer
         {
             var (config, setup) = Start();
             string root = Path.Combine(_tmp, "Demo Games", "demo");
+            // A repair: the root already holds a game as big as the install, which the bar does not count.
+            Directory.CreateDirectory(Path.Combine(root, "Game"));
+            File.WriteAllBytes(Path.Combine(root, "Game", "data.bin"), new byte[config.InstallSizeBytes]);
             var runner = new NsisRunner();
             var progress = new List<double>();
             runner.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(NsisRunner.Progress)) progress.Add(runner.Progress); };
 
             Assert.Equal(0, await Run(runner, setup, config, root));
             Assert.True(File.Exists(Path.Combine(root, config.LauncherExeName + ".exe")));
-            Assert.Contains(progress, p => p > 0 && p < 1);
+            Assert.Contains(progress, p => p > 0);
+            Assert.All(progress, p => Assert.True(p < 0.5, "progress " + p));
             string log = File.ReadAllText(Path.Combine(_tmp, "install.log"));
             Assert.Contains("desktop=1, quicklaunch=0, eula=1", log);
             Assert.Contains("exit: 0", log);
@@ -91,9 +95,12 @@ namespace Launcher.Tests.Installer
         {
             var (config, setup) = Start();
             var runner = new NsisRunner();
-            var run = Run(runner, setup, config, Path.Combine(_tmp, "demo"));
+            string root = Path.Combine(_tmp, "demo");
+            var run = Run(runner, setup, config, root);
             runner.Cancel();
             Assert.Equal(1001, await run);
+            // Stopped before it wrote anything: a setup left running would have installed the launcher.
+            Assert.False(File.Exists(Path.Combine(root, config.LauncherExeName + ".exe")));
         }
 
         [Fact]

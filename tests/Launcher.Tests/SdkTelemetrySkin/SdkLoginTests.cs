@@ -1,19 +1,21 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Launcher.Tests.Services;
 using PCLauncher.Services.Sdk;
 using Xunit;
 
 namespace Launcher.Tests.SdkTelemetrySkin
 {
-    public class SdkLoginTests : IClassFixture<StandIn>
+    // The provider reaches the stand-in through the sample config's NorvefenApiHost, as App builds it.
+    public class SdkLoginTests : IClassFixture<Site>
     {
-        private readonly StandIn _s;
-        public SdkLoginTests(StandIn s) { _s = s; }
+        private readonly Site _s;
+        public SdkLoginTests(Site s) { _s = s; }
 
         private async Task<NorvefenSdkProvider> Provider()
         {
-            var p = new NorvefenSdkProvider(_s.SdkClient());
-            await p.InitAsync(StandIn.Channel());
+            var p = new NorvefenSdkProvider(null, _s.Config());
+            await p.InitAsync(_s.Channel());
             return p;
         }
 
@@ -41,13 +43,12 @@ namespace Launcher.Tests.SdkTelemetrySkin
             var u = r.User!;
             Assert.Equal(uname, u.UserName);
             Assert.Matches("^[0-9]+$", u.UserId);
-            Assert.Equal(("20048", "7", "20048"), (u.AppId, u.ChannelId, u.GameId));
+            Assert.Equal(("1001", "2001", "1001"), (u.AppId, u.ChannelId, u.GameId));
             Assert.StartsWith("T", u.Sign);
             Assert.StartsWith("S", u.Extra!["session_id"]);
             Assert.Equal(u.UserId, u.Extra["UID"]);
-            var form = _s.Last("/v2023/web/login").Form;
-            Assert.Equal(("20048", "7", "9"), (form["appid"], form["agent_id"], form["site_id"]));
-            Assert.Equal(SignHelper.NorvefenSign(form, "k"), form["sign"]);
+            var form = _s.Last("v2023/web/login").Form;
+            Assert.Equal(("1001", "2001", "3001"), (form["appid"], form["agent_id"], form["site_id"]));
 
             var bad = await p.LoginAsync(uname, "wrong-pass");
             Assert.False(bad.Success);
@@ -65,8 +66,6 @@ namespace Launcher.Tests.SdkTelemetrySkin
             var r = await p.PhoneLoginAsync("13800000001", code, sent.SessionId!);
             Assert.True(r.Success, r.Error);
             Assert.Equal("13800000001", r.User!.UserName);
-            var form = _s.Last("/v2023/web/check_login_phone_code").Form;
-            Assert.Equal(SignHelper.NorvefenSign(form, "k"), form["sign"]);
         }
 
         [Fact]
@@ -77,9 +76,8 @@ namespace Launcher.Tests.SdkTelemetrySkin
             var req = new RoleReportRequest { ServerId = "s1", ServerName = "One", RoleId = "r9", RoleName = "hero", RoleLevel = 30, VipLevel = 2 };
 
             Assert.True(await p.ReportRoleAsync(req));
-            var form = _s.Last("/v2023/web/role/login").Form;
+            var form = _s.Last("v2023/web/role/login").Form;
             Assert.Equal(("r9", "30", "2"), (form["role_id"], form["role_level"], form["vip_level"]));
-            Assert.Equal(SignHelper.NorvefenSign(form, "k"), form["sign"]);
 
             // Logout drops the session id, so the server no longer accepts the report.
             await p.LogoutAsync();

@@ -1,15 +1,16 @@
 using System.IO;
 using System.Threading.Tasks;
+using Launcher.Tests.Services;
 using PCLauncher.Services.Skin;
 using Xunit;
 
 namespace Launcher.Tests.SdkTelemetrySkin
 {
     // SkinChrome.Resolve reads App.ActiveSkin (a WPF Application), so it cannot run under Mono.
-    public class SkinTests : IClassFixture<StandIn>
+    public class SkinTests : IClassFixture<Site>
     {
-        private readonly StandIn _s;
-        public SkinTests(StandIn s) { _s = s; }
+        private readonly Site _s;
+        public SkinTests(Site s) { _s = s; }
 
         [Fact]
         public async Task LocalSkinLoadsManifestFromSkinsFolder()
@@ -33,7 +34,7 @@ namespace Launcher.Tests.SdkTelemetrySkin
         [Fact]
         public async Task RemoteSkinDownloadsManifestAndAssets()
         {
-            string site = Directory.CreateDirectory(Path.Combine(_s.Root, "skins", "r1")).FullName;
+            string site = Directory.CreateDirectory(Path.Combine(_s.Dir, "skins", "r1")).FullName;
             File.WriteAllBytes(Path.Combine(site, "bg.png"), new byte[] { 1, 2, 3 });
             File.WriteAllBytes(Path.Combine(site, "btn_enter.png"), new byte[] { 4, 5 });
             string url = _s.Server.BaseUrl + "skins/r1/";

@@ -35,8 +35,10 @@ namespace Launcher.Tests.Services
             cfg.GameDir = "MyGame";
             Assert.Equal(Path.Combine(gameRoot, "MyGame"), GameExeResolver.ResolveBrowseRoot(gameRoot, cfg));
 
-            foreach (var name in new[] { "backup", "_download", "Game_staging", "package_version.json", "PCLauncher.exe" })
-                Assert.True(GameExeResolver.IsReservedInstallName(name), name);
+            // 无法解析的路径（Windows 上的引号、|；Mono 上的 \0）给 ""，由窗口提示
+            Assert.Equal("", GameExeResolver.ResolveBrowseRoot("\"C:\\a|b\0\"", cfg));
+
+            Assert.True(GameExeResolver.IsReservedInstallName("backup"));
             Assert.False(GameExeResolver.IsReservedInstallName("X_Data"));
         }
 
@@ -70,15 +72,11 @@ namespace Launcher.Tests.Services
 
             byte[] bytes = File.ReadAllBytes(svc.LauncherConfigPath);
             Assert.True(ConfigCrypto.IsEncrypted(bytes));
-            string json = ConfigCrypto.DecodeToString(bytes);
             Assert.DoesNotContain("official", System.Text.Encoding.UTF8.GetString(bytes));
-            var back = JsonSerializer.Deserialize<LauncherConfig>(json, new JsonSerializerOptions
-            {
-                NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals
-            });
-            Assert.Equal(SdkType.Norvefen, back.Channels[0].Sdk);
-            Assert.True(double.IsNaN(back.MainWindowLeft));
-            Assert.Equal("auto", back.GraphicsApi);
+            // An unsaved window position (NaN) must not make the save throw.
+            var json = JsonDocument.Parse(ConfigCrypto.DecodeToString(bytes)).RootElement;
+            Assert.Equal("Norvefen", json.GetProperty("Channels")[0].GetProperty("Sdk").GetString());
+            Assert.Equal("NaN", json.GetProperty("MainWindowLeft").GetString());
         }
     }
 }

@@ -6,12 +6,13 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using DevServer;
+using PCLauncher.Models;
 
 namespace Launcher.Tests.Services
 {
     /// <summary>
     /// A copy of stubs/site served by the DevServer stand-in on a free port (its URLs moved from
-    /// port 8080 to that port), plus temp folders removed afterwards.
+    /// port 8080 to that port), plus temp folders removed afterwards. Also a class fixture.
     /// </summary>
     public sealed class Site : IDisposable
     {
@@ -29,7 +30,7 @@ namespace Launcher.Tests.Services
             {
                 string dest = Path.Combine(Dir, file.Substring(Source.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                if (file.EndsWith(".json")) File.WriteAllText(dest, File.ReadAllText(file).Replace("http://127.0.0.1:8080/", Server.BaseUrl));
+                if (file.EndsWith(".json")) File.WriteAllText(dest, File.ReadAllText(file).Replace("http://127.0.0.1:8080", Server.BaseUrl.TrimEnd('/')));
                 else File.Copy(file, dest);
             }
             Server.Start();
@@ -40,6 +41,18 @@ namespace Launcher.Tests.Services
         public string NewDir() => Directory.CreateDirectory(Path.Combine(_base, Guid.NewGuid().ToString("N"))).FullName;
 
         public List<RequestRecord> Requests(string path) => Server.Requests.Where(r => r.Path == "/" + path).ToList();
+
+        public RequestRecord Last(string path) => Requests(path).Last();
+
+        /// <summary>The sample launcher_config.json, its URLs on this server.</summary>
+        public LauncherConfig Config() => JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(Path.Combine(Dir, "launcher_config.json")));
+
+        /// <summary>The sample config's channel (the Norvefen one), as App picks it.</summary>
+        public ChannelConfig Channel()
+        {
+            var cfg = Config();
+            return cfg.Channels.First(c => c.Id == cfg.ChannelId);
+        }
 
         /// <summary>The "latest" entry of a manifest in stubs/site.</summary>
         public JsonElement Latest(string rel) =>

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace PCLauncher.Models.Skin
 {
-    /// <summary>已加载的皮肤：路径均为本地绝对路径（未能下载的远程资源保留原 URL）。</summary>
+    /// <summary>已加载的皮肤：路径均为本地绝对路径（未能下载的远程资源为 null）。</summary>
     public class SkinPack
     {
         public string Id { get; set; } = "";

@@ -37,8 +37,8 @@ namespace PCLauncher.Services.Sdk
         /// </summary>
         private ChannelConfig _channel = null!;
 
-        // 固定主机: Norvefen 账户服务器走 pcwebapi.norvefen.com
-        private const string WebApiHost = "https://pcwebapi.norvefen.com";
+        // Norvefen 账户服务器: LauncherConfig.NorvefenApiHost, 空时走 pcwebapi.norvefen.com
+        private readonly string WebApiHost;
         private const string RoleReportPath = "/v2023/web/role/login";
 
         // 记录上次登录返回的 sessionId + uid, 供 role/login 使用
@@ -55,6 +55,7 @@ namespace PCLauncher.Services.Sdk
         public NorvefenSdkProvider(HttpClient? http = null, LauncherConfig? cfg = null)
         {
             _injected = http;
+            WebApiHost = string.IsNullOrWhiteSpace(cfg?.NorvefenApiHost) ? "https://pcwebapi.norvefen.com" : cfg!.NorvefenApiHost!.TrimEnd('/');
         }
 
         private HttpClient Http => _injected ?? HttpClientFactory.Get();

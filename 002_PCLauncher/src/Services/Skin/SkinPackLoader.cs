@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using PCLauncher.Models.Skin;
-using PCLauncher.Services.Sdk;
 
 namespace PCLauncher.Services.Skin
 {
@@ -40,7 +39,6 @@ namespace PCLauncher.Services.Skin
             try
             {
                 var name = Path.GetFileName(new Uri(url).AbsolutePath);
-                if (name.Length == 0) name = SignHelper.Md5Hex(url);
                 using var resp = await http.GetAsync(url, ct).ConfigureAwait(false);
                 resp.EnsureSuccessStatusCode();
                 var path = Path.Combine(cacheDir, name);
