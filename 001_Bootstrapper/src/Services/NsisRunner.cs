@@ -47,10 +47,10 @@ namespace Bootstrapper.Services
             using (p)
             {
                 _process = p;
+                // A Cancel() that came while the size above was measured had no process to kill.
+                if (_cancelled) Cancel();
                 while (true)
                 {
-                    // A Cancel() that came while the size above was measured had no process to kill.
-                    if (_cancelled) Cancel();
                     // Measured once more after exit, so the last value counts every written byte.
                     bool exited = p.HasExited;
                     long grown = await Task.Run(() => DirSize(launcherRoot)) - before;
