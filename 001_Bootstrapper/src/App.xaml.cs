@@ -72,6 +72,7 @@ namespace Bootstrapper
             }
             catch (Exception ex)
             {
+                TryDeleteFileQuietly(payloadEncPath);
                 MessageBox.Show("Failed to extract installer payload.\n\n安装包负载解压失败。\n\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(1);
                 return;

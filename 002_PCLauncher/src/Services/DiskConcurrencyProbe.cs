@@ -212,6 +212,7 @@ internal static class DiskConcurrencyProbe
         // skew the rate.
         var totalBytes = (long)timesPerStream * chunk.Length * streams;
         var tasks = new Task[streams];
+        var sw = Stopwatch.StartNew();
         for (var i = 0; i < streams; i++)
         {
             var path = Path.Combine(dir, $"{tag}{i}.bin");
@@ -220,7 +221,6 @@ internal static class DiskConcurrencyProbe
             tasks[i] = Task.Factory.StartNew(() => WriteOne(path, chunk, timesPerStream),
                 CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
-        var sw = Stopwatch.StartNew();
         // A failed write is rethrown as an AggregateException, which propagates through Probe to
         // the callers' catch blocks.
         Task.WaitAll(tasks);

@@ -99,11 +99,6 @@ namespace PCLauncher.Services
             if (IsLoopFused(remote.Latest.VersionCode))
                 return (Status.Failed, I18n.Get("SelfUpdate_Loop"));
 
-            // The attempt is recorded before anything is downloaded, so a failed download, a bad
-            // hash or a cancel each still count; for example, a guard holding "57|2" blocks target
-            // 57, while target 58 is allowed and rewrites the guard as "58|1".
-            NoteLoopAttempt(remote.Latest.VersionCode);
-
             // All working files live under _update beside the exe; that folder is excluded from
             // both the backup and the orphan deletion, and the script is written there too.
             string launcherDir = AppContext.BaseDirectory;
@@ -114,6 +109,11 @@ namespace PCLauncher.Services
 
             try
             {
+                // The attempt is recorded before anything is downloaded, so a failed download, a
+                // bad hash or a cancel each still count; for example, a guard holding "57|2" blocks
+                // target 57, while target 58 is allowed and rewrites the guard as "58|1".
+                NoteLoopAttempt(remote.Latest.VersionCode);
+
                 // Creating payload also creates _update, so the folder for zipPath exists before
                 // the leftover check and the download.
                 Directory.CreateDirectory(extractDir);
@@ -208,7 +208,7 @@ namespace PCLauncher.Services
                 status?.Report(I18n.Get("SelfUpdate_Updating"));
                 // The script is started right away but loops until this pid is gone, so nothing is
                 // replaced until the caller ends the process.
-                WriteApplyScript(extractDir, launcherDir, backupDir, remote.Latest.VersionCode);
+                WriteApplyScript(extractDir, launcherDir, backupDir, remote.Latest.VersionCode, GameExeResolver.GetGameDir(cfg));
 
                 // 返回 Updated;调用方应 Environment.Exit(0)，由脚本接管覆盖并重启。
                 return (Status.Updated, I18n.Get("SelfUpdate_Updating"));
@@ -364,13 +364,13 @@ namespace PCLauncher.Services
         ///  4) 带校验参数启动新版；60 秒内出现 _update\verify_ok 则删掉它并以原参数重启，
         ///     否则记日志、回滚备份后重启。
         /// </summary>
-        private static void WriteApplyScript(string extractDir, string launcherDir, string backupDir, int expectedVersionCode)
+        private static void WriteApplyScript(string extractDir, string launcherDir, string backupDir, int expectedVersionCode, string gameDir)
         {
             // 残留清理用"当前真正的 exe 文件名"(见 ResolveCurrentExeName)
             string exeName = ResolveCurrentExeName();
             // The orphan list is built before the short-path conversion, because it compares
             // relative names under the real long paths.
-            string leftoverDelete = BuildLeftoverDeleteLines(extractDir, launcherDir, exeName);
+            string leftoverDelete = BuildLeftoverDeleteLines(extractDir, launcherDir, exeName, gameDir);
             extractDir = WinPath.GetShortPath(extractDir);
             launcherDir = WinPath.GetShortPath(launcherDir);
             backupDir = WinPath.GetShortPath(backupDir);
@@ -471,7 +471,7 @@ namespace PCLauncher.Services
         /// 生成删除残留文件的批处理行：残留 = 启动器目录里可删(见 ShouldDeleteLeftover)
         /// 且更新包里*没有*的文件。
         /// </summary>
-        private static string BuildLeftoverDeleteLines(string extractDir, string launcherDir, string exeName)
+        private static string BuildLeftoverDeleteLines(string extractDir, string launcherDir, string exeName, string gameDir)
         {
             var sb = new StringBuilder();
             try
@@ -489,7 +489,7 @@ namespace PCLauncher.Services
                 foreach (var file in Directory.EnumerateFiles(launcherDir, "*", SearchOption.AllDirectories))
                 {
                     string rel = file.Substring(launcherFull.Length);
-                    if (!ShouldDeleteLeftover(rel, exeName)) continue;
+                    if (!ShouldDeleteLeftover(rel, exeName, gameDir)) continue;
                     // A file is deleted only when it is eligible and absent from the payload; for
                     // example, "Old.dll" missing from the package gets a del line, while
                     // "bin\a.dll" present in it is kept.
@@ -504,7 +504,7 @@ namespace PCLauncher.Services
 
         /// <summary>自更新脚本"更新包里没有就删"的范围：只删程序文件(*.dll/*.exe/*.pdb)，
         /// 下列目录与文件绝不动。</summary>
-        private static bool ShouldDeleteLeftover(string rel, string exeName)
+        private static bool ShouldDeleteLeftover(string rel, string exeName, string gameDir)
         {
             if (string.IsNullOrWhiteSpace(rel)) return false;
             string top = rel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)[0];
@@ -512,6 +512,7 @@ namespace PCLauncher.Services
             // The checks run in order and the first protected match wins, so nothing under these
             // folders or with these names is ever listed.
             if (top.Equals("Game", StringComparison.OrdinalIgnoreCase)) return false;          // 游戏本体
+            if (top.Equals(gameDir, StringComparison.OrdinalIgnoreCase)) return false;         // 配置的游戏目录
             if (top.Equals("cache", StringComparison.OrdinalIgnoreCase)) return false;
             if (top.Equals("logs", StringComparison.OrdinalIgnoreCase)) return false;
             if (top.Equals("_update", StringComparison.OrdinalIgnoreCase)) return false;       // 更新中转区(脚本自身)
@@ -584,7 +585,7 @@ namespace PCLauncher.Services
             }
             catch { }
             // The write is outside the try, so an error writing the guard file escapes to the
-            // caller.
+            // caller, which returns Failed.
             File.WriteAllText(path, $"{targetVersionCode}|{count + 1}");
         }
 

@@ -426,8 +426,8 @@ namespace PCLauncher.Services
         private static void EnsureDir(ConcurrentDictionary<string, bool> dirs, string dir)
         {
             if (string.IsNullOrEmpty(dir)) return;
-            if (dirs.TryAdd(dir, true))
-                try { Directory.CreateDirectory(dir); } catch { /* 并发建已存在的目录可忽略 */ }
+            if (!dirs.ContainsKey(dir)) // 建好后才登记，别的线程不会在目录建成前写入
+                try { Directory.CreateDirectory(dir); dirs.TryAdd(dir, true); } catch { /* 并发建已存在的目录可忽略 */ }
         }
 
         private static void EnsureInside(string rootFull, string targetFull, string entryName)
@@ -510,7 +510,7 @@ namespace PCLauncher.Services
             }
 
             int dirCount = 0;
-            foreach (int idx in order) if (sizes[idx] <= 0) dirCount++;
+            foreach (int idx in order) if (string.IsNullOrEmpty(Path.GetFileName(names[idx]))) dirCount++;
 
             int workers;
             switch (mode)

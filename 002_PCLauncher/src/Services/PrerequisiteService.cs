@@ -266,6 +266,10 @@ namespace PCLauncher.Services
                     }
                     return dest;
                 }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     Logger.Error($"下载运行库安装包失败: {p.InstallerUrl}", ex);

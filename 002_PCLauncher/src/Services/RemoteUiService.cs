@@ -87,7 +87,7 @@ namespace PCLauncher.Services
             var bg = ParseBg(bgJson);
             if (bg != null && !string.IsNullOrWhiteSpace(bg.Img))
             {
-                snap.BackgroundPath = await DownloadFileAsync(bg.Img, "bg", ct);
+                snap.BackgroundPath = await DownloadFileAsync(bg.Img, "bg", ct) ?? FindCached("bg");
                 snap.BackgroundVideoUrl = string.IsNullOrWhiteSpace(bg.Video) ? null : bg.Video;
             }
 

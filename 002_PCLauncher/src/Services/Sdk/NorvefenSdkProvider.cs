@@ -187,8 +187,8 @@ namespace PCLauncher.Services.Sdk
         {
             var c = _channel;
             // uid prefers the request's UserId, then the last login uid, then empty. The time
-            // field is UTC Unix seconds. Balance uses "F2" under the current culture, so 12.5
-            // becomes "12.50", or "12,50" where the decimal separator is a comma.
+            // field is UTC Unix seconds. Balance uses "F2" under the invariant culture, so 12.5
+            // becomes "12.50" whatever the decimal separator of the machine.
             var form = new Dictionary<string, string>
             {
                 ["appid"]      = c.ResolvedNorvefenAppId.ToString(),
@@ -204,7 +204,7 @@ namespace PCLauncher.Services.Sdk
                 ["role_name"]  = req.RoleName,
                 ["role_level"] = req.RoleLevel.ToString(),
                 ["vip_level"]  = req.VipLevel.ToString(),
-                ["balance"]    = req.Balance.ToString("F2"),
+                ["balance"]    = req.Balance.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
             };
             form["sign"] = SignHelper.NorvefenSign(form, c.NorvefenAppKey ?? "");
 
