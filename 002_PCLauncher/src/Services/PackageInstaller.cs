@@ -509,9 +509,6 @@ namespace PCLauncher.Services
                 order = list.ToArray();
             }
 
-            int dirCount = 0;
-            foreach (int idx in order) if (string.IsNullOrEmpty(Path.GetFileName(names[idx]))) dirCount++;
-
             int workers;
             switch (mode)
             {
@@ -606,7 +603,7 @@ namespace PCLauncher.Services
 
             var sum = new System.Text.StringBuilder();
             sum.Append($"并发 {st.Workers} 路（判定 {mode}）");
-            sum.Append($"，文件 {order.Length - dirCount} 个");
+            sum.Append($"，文件 {totalFiles} 个");
             sum.Append($"，写出 {st.DoneBytes / 1048576.0:F0} MB");
             sum.Append($"，解压耗时 {secTotal:F1}s");
             sum.Append($"，均速 {(st.DoneBytes / 1048576.0) / Math.Max(0.001, secTotal):F0} MB/s");
