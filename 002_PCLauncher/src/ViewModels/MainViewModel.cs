@@ -1297,8 +1297,8 @@ namespace PCLauncher.ViewModels
 
         private void RaiseCommands()
         {
-            // Commands without a CanExecute predicate cannot change availability, so only these
-            // are raised.
+            // Commands without a CanExecute predicate cannot change availability; SettingsCommand is
+            // the only one of them raised here.
             PrimaryCommand.RaiseCanExecuteChanged();
             CheckUpdateCommand.RaiseCanExecuteChanged();
             RepairCommand.RaiseCanExecuteChanged();
@@ -1491,16 +1491,16 @@ namespace PCLauncher.ViewModels
                 var local = _configSvc.LoadLauncherManifest();
                 var updater = new LauncherSelfUpdater(_http);
 
-                // Any failure of the peek or a missing configuration returns false, showing the
-                // reason only for an explicit check from the about window.
-                var (ok, configured, rm, reason) = await updater.PeekAsync(_cfg, local, GetToken());
+                // Any failure of the peek, or a launcher that is already current, returns false,
+                // showing the reason only for an explicit check from the about window.
+                var (ok, hasUpdate, rm, reason) = await updater.PeekAsync(_cfg, local, GetToken());
                 if (!ok)
                 {
                     if (notifyUpToDate)
                         Views.PromptWindow.Show(I18n.Get("Update_Title"), reason);
                     return false;
                 }
-                if (!configured || rm == null)
+                if (!hasUpdate || rm == null)
                 {
                     if (notifyUpToDate)
                         Views.PromptWindow.Show(I18n.Get("Update_Title"), reason);
@@ -1516,12 +1516,11 @@ namespace PCLauncher.ViewModels
                     return false;
                 }
 
-                var kind = UpdateWindowViewModel.UpdateKind.Launcher;
                 // The window's run callback signals failure only by throwing, so a user cancel
                 // becomes OperationCanceledException and any status other than Updated becomes
                 // InvalidOperationException with the updater's reason.
                 var vm = new UpdateWindowViewModel(
-                    kind,
+                    UpdateWindowViewModel.UpdateKind.Launcher,
                     local.Version,
                     rm.Latest.Version,
                     "PCLauncher",
@@ -1530,12 +1529,12 @@ namespace PCLauncher.ViewModels
                     rm.Latest.ReleaseNotes,
                     async (ct, pct, status) =>
                     {
-                        var (status2, reason2) = await updater.ApplyUpdateAsync(
+                        var (applyStatus, applyMessage) = await updater.ApplyUpdateAsync(
                             _cfg, rm, status, ct, pct);
-                        if (status2 == LauncherSelfUpdater.Status.UserCancelled)
+                        if (applyStatus == LauncherSelfUpdater.Status.UserCancelled)
                             throw new OperationCanceledException();
-                        if (status2 != LauncherSelfUpdater.Status.Updated)
-                            throw new InvalidOperationException(reason2);
+                        if (applyStatus != LauncherSelfUpdater.Status.Updated)
+                            throw new InvalidOperationException(applyMessage);
                     },
                     promptOnly: false);
                 var win = new Views.UpdateWindow(vm);
@@ -2326,11 +2325,11 @@ namespace PCLauncher.ViewModels
             try
             {
                 // 删除安装暂存区与下载残留
-                string incomplete = Path.Combine(_cfg.InstallRoot, "Game_staging");   // 安装暂存区(旧名兼容)
+                string stagingDir = Path.Combine(_cfg.InstallRoot, "Game_staging");   // 安装暂存区(旧名兼容)
                 // Both folders under the install root are deleted recursively; the game files
                 // themselves are kept.
                 string downloadCache = Path.Combine(_cfg.InstallRoot, "_download");
-                if (Directory.Exists(incomplete)) Directory.Delete(incomplete, true);
+                if (Directory.Exists(stagingDir)) Directory.Delete(stagingDir, true);
                 if (Directory.Exists(downloadCache)) Directory.Delete(downloadCache, true);
 
                 // 清掉本地版本号，强制走一次下载
@@ -3349,8 +3348,8 @@ namespace PCLauncher.ViewModels
                 raw.Replace('/', System.IO.Path.DirectorySeparatorChar));
             if (File.Exists(candidateUnderBase)) return candidateUnderBase;
 
-            var root = System.IO.Path.Combine(AppContext.BaseDirectory, raw.Replace('/', System.IO.Path.DirectorySeparatorChar));
-            return File.Exists(root) ? root : raw;
+            var candidateUnderAppDir = System.IO.Path.Combine(AppContext.BaseDirectory, raw.Replace('/', System.IO.Path.DirectorySeparatorChar));
+            return File.Exists(candidateUnderAppDir) ? candidateUnderAppDir : raw;
         }
 
         public void NextBanner()
