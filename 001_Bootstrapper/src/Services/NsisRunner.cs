@@ -13,7 +13,7 @@ namespace Bootstrapper.Services
     public sealed class NsisRunner : INotifyPropertyChanged
     {
         /// <summary>Cancel() 结束安装进程后 RunAsync 返回的退出码。</summary>
-        private const int CancelledExitCode = 1001;
+        public const int CancelledExitCode = 1001;
 
         private Process? _process;
         private volatile bool _cancelled;
@@ -40,7 +40,7 @@ namespace Bootstrapper.Services
             try { p = Process.Start(new ProcessStartInfo(setupExe, args) { UseShellExecute = false, CreateNoWindow = true }); }
             catch (Exception ex)
             {
-                // The caller maps any code other than 0 and 1001 to "install failed".
+                // The caller reports any code other than 0 and 1001 as a failed install.
                 AppendLog(logPath, "start failed: " + ex.Message);
                 return -1;
             }

@@ -583,7 +583,7 @@ namespace Bootstrapper.ViewModels
                 Progress = 1.0;
                 CommandManager.InvalidateRequerySuggested();
             }
-            else if (exitCode == 1001)
+            else if (exitCode == NsisRunner.CancelledExitCode)
             {
                 IsCancelling = true;
                 CleanupPartialInstall(launcherRoot);
