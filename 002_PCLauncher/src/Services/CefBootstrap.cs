@@ -18,7 +18,7 @@ namespace PCLauncher.Services
                 var cefType = ResolveCefType("CefSharp.Cef");
                 if (cefType == null)
                 {
-                    Logger.Warn("找不到 CefSharp.Cef，跳过 Cef 初始化（Phase 3 hunt 登录前需确认 DLL 已随包发布）");
+                    Logger.Warn("找不到 CefSharp.Cef，跳过 Cef 初始化（登录前需确认 DLL 已随包发布）");
                     return;
                 }
 
@@ -62,7 +62,7 @@ namespace PCLauncher.Services
             }
             catch (Exception ex)
             {
-                Logger.Warn("Cef 初始化失败（不影响主流程，Phase 3 hunt 登录前需修复）: " + ex.Message);
+                Logger.Warn("Cef 初始化失败（不影响主流程，登录前需修复）: " + ex.Message);
             }
         }
 
