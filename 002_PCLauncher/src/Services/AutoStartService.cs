@@ -92,9 +92,9 @@ namespace PCLauncher.Services
         {
             if (string.IsNullOrWhiteSpace(command) || string.IsNullOrWhiteSpace(exe)) return false;
             var trimmed = command.Trim().Trim('"');
-            var argv = trimmed.IndexOf("\" --", System.StringComparison.OrdinalIgnoreCase);
-            if (argv < 0) argv = trimmed.IndexOf(" --", System.StringComparison.Ordinal);
-            var exePart = (argv >= 0 ? trimmed.Substring(0, argv) : trimmed).Trim().Trim('"');
+            var argsStart = trimmed.IndexOf("\" --", System.StringComparison.OrdinalIgnoreCase);
+            if (argsStart < 0) argsStart = trimmed.IndexOf(" --", System.StringComparison.Ordinal);
+            var exePart = (argsStart >= 0 ? trimmed.Substring(0, argsStart) : trimmed).Trim().Trim('"');
             try
             {
                 return string.Equals(Path.GetFullPath(exePart), Path.GetFullPath(exe),

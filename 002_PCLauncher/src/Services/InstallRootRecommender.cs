@@ -70,7 +70,7 @@ namespace PCLauncher.Services
                     // The 300 MB/s line decides the tier: for example, a probe of 450 puts the
                     // drive in the SSD tier, while 180, or a failed probe that gives null, leaves
                     // it out.
-                    bool isSsd = mb != null && mb.Value >= 300;
+                    bool isSsd = mb != null && mb.Value >= DiskConcurrencyProbe.ParallelMinWriteMBps;
                     candidates.Add((d, mb, isSsd));
                 }
                 if (candidates.Count == 0) return null;

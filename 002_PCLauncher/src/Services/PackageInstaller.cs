@@ -58,10 +58,10 @@ namespace PCLauncher.Services
                 }
                 long done = Interlocked.Read(ref DoneBytes);
                 int files = Volatile.Read(ref DoneFiles);
-                double byt = TotalBytes <= 0 ? 100.0 : Math.Min(100.0, done * 100.0 / TotalBytes);
-                double fil = TotalFiles <= 0 ? 100.0 : Math.Min(100.0, files * 100.0 / TotalFiles);
+                double bytePct = TotalBytes <= 0 ? 100.0 : Math.Min(100.0, done * 100.0 / TotalBytes);
+                double filePct = TotalFiles <= 0 ? 100.0 : Math.Min(100.0, files * 100.0 / TotalFiles);
                 // 加权（0.7 已写字节 + 0.3 文件数）：避免大文件长尾/小文件密集时进度条失真
-                double pct = Math.Min(100.0, 0.7 * byt + 0.3 * fil);
+                double pct = Math.Min(100.0, 0.7 * bytePct + 0.3 * filePct);
                 string detail = TotalFiles > 0 ? $"{files}/{TotalFiles} 个文件" : null;
                 Progress.Report(new InstallProgress { Stage = Stage, Percent = pct, Detail = detail });
                 if (shouldLog)
@@ -410,7 +410,7 @@ namespace PCLauncher.Services
                     if (total > 0)
                         progress.Report(new InstallProgress { Stage = I18n.Get("Stage_Verify"), Percent = done * 100.0 / total });
                 }
-                // FinishBlock 必须调用一次
+                // TransformFinalBlock 必须调用一次
                 sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
                 return BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
             }

@@ -359,7 +359,7 @@ namespace PCLauncher.Services.Sdk
             // characters.
             const string alnum = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
-            string R(int n)
+            string RandomAlnum(int n)
             {
                 var bytes = new byte[n];
                 using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
@@ -374,8 +374,8 @@ namespace PCLauncher.Services.Sdk
             // A 3-character password produces the same layout in either branch: 8 random, the
             // plaintext, then 7 random.
             string body = plain.Length < 4
-                ? R(8) + plain + R(5) + R(2)
-                : R(8) + plain.Substring(0, 3) + R(5) + plain.Substring(3) + R(2);
+                ? RandomAlnum(8) + plain + RandomAlnum(5) + RandomAlnum(2)
+                : RandomAlnum(8) + plain.Substring(0, 3) + RandomAlnum(5) + plain.Substring(3) + RandomAlnum(2);
 
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(body));
         }

@@ -32,13 +32,13 @@ namespace PCLauncher.Services.Skin
                 return null;
 
             var http = HttpClientFactory.Get(_cfg);
-            using var masterCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
-            masterCts.CancelAfter(TimeSpan.FromSeconds(3));
+            using var manifestCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+            manifestCts.CancelAfter(TimeSpan.FromSeconds(3));
 
             string json;
             try
             {
-                using (var resp = await http.GetAsync(idOrUrl, masterCts.Token).ConfigureAwait(false))
+                using (var resp = await http.GetAsync(idOrUrl, manifestCts.Token).ConfigureAwait(false))
                 {
                     resp.EnsureSuccessStatusCode();
                     json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);

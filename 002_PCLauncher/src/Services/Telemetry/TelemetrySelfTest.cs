@@ -20,7 +20,7 @@ namespace PCLauncher.Services.Telemetry
         {
             try
             {
-                TestHearthbeatHtoken();
+                TestHeartbeatHtoken();
                 TestActivationIdempotent();
                 TestPlayerCommandMapping();
                 Logger.Info("[TelemetrySelfTest] 全部断言通过");
@@ -31,7 +31,7 @@ namespace PCLauncher.Services.Telemetry
             }
         }
 
-        private static void TestHearthbeatHtoken()
+        private static void TestHeartbeatHtoken()
         {
             var ctx = new HeartbeatContext
             {
