@@ -399,17 +399,17 @@ namespace PCLauncher.Views
             // Prefers a social link whose name contains the Chinese customer-service label, then
             // one whose name contains "Customer" in any case, and falls back to the website
             // command when neither yields a URL.
-            var svc = _vm.SocialLinks.FirstOrDefault(s =>
+            var serviceUrl = _vm.SocialLinks.FirstOrDefault(s =>
                 !string.IsNullOrWhiteSpace(s.Name) &&
                 s.Name.IndexOf("客服", StringComparison.Ordinal) >= 0)?.Url;
-            if (string.IsNullOrWhiteSpace(svc))
+            if (string.IsNullOrWhiteSpace(serviceUrl))
             {
-                svc = _vm.SocialLinks.FirstOrDefault(s =>
+                serviceUrl = _vm.SocialLinks.FirstOrDefault(s =>
                     !string.IsNullOrWhiteSpace(s.Name) &&
                     s.Name.IndexOf("Customer", StringComparison.OrdinalIgnoreCase) >= 0)?.Url;
             }
-            if (string.IsNullOrWhiteSpace(svc)) { _vm.OpenWebsiteCommand.Execute(null); return; }
-            _vm.OpenExternalUrl(svc);
+            if (string.IsNullOrWhiteSpace(serviceUrl)) { _vm.OpenWebsiteCommand.Execute(null); return; }
+            _vm.OpenExternalUrl(serviceUrl);
         }
 
         private void Account_Click(object sender, RoutedEventArgs e)

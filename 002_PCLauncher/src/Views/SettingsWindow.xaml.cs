@@ -252,13 +252,13 @@ namespace PCLauncher.Views
             // A fresh LauncherConfig supplies the default values. Only the controls change here;
             // nothing is persisted until Save. Launch arguments are not reset, and resolution goes
             // back to the first listed option.
-            var d = new LauncherConfig();
-            ChkAutoStart.IsChecked = d.AutoStartOnBoot;
-            ChkExitOnClose.IsChecked = !d.CloseToTray;
-            ChkAutoCheck.IsChecked = d.AutoCheckUpdate;
-            TxtDownloadLimit.Text = d.DownloadLimitKBps.ToString();
-            TxtReservedDisk.Text = d.ReservedDiskSpaceMB.ToString();
-            TxtDownloadThreads.Text = d.DownloadThreads.ToString();
+            var defaults = new LauncherConfig();
+            ChkAutoStart.IsChecked = defaults.AutoStartOnBoot;
+            ChkExitOnClose.IsChecked = !defaults.CloseToTray;
+            ChkAutoCheck.IsChecked = defaults.AutoCheckUpdate;
+            TxtDownloadLimit.Text = defaults.DownloadLimitKBps.ToString();
+            TxtReservedDisk.Text = defaults.ReservedDiskSpaceMB.ToString();
+            TxtDownloadThreads.Text = defaults.DownloadThreads.ToString();
             if (CmbResolution.Items.Count > 0) CmbResolution.SelectedIndex = 0;
             foreach (var obj in CmbProxyMode.Items)
                 if (obj is ComboBoxItem item && item.Tag as string == "system") { CmbProxyMode.SelectedItem = item; break; }
@@ -603,7 +603,7 @@ namespace PCLauncher.Views
                 int pct = (int)Math.Min(100.0, copied * 100.0 / total);
                 if (pct == lastPct) return;
                 lastPct = pct;
-                progress.Report(((double)pct, false));
+                progress.Report((pct, false));
             };
 
             progress.Report((0, false));
