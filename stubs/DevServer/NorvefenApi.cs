@@ -63,8 +63,8 @@ namespace DevServer
             {
                 string? missing = Missing(r, "appid", "user_id", "time", "sign");
                 if (missing != null) return missing;
-                string command = Path.Combine(Root, "heart", Path.GetFileName(Field(r, "user_id")) + ".json");
-                return File.Exists(command) ? File.ReadAllText(command) : "{\"code\":0}";
+                string commandFile = Path.Combine(Root, "heart", Path.GetFileName(Field(r, "user_id")) + ".json");
+                return File.Exists(commandFile) ? File.ReadAllText(commandFile) : "{\"code\":0}";
             };
             Api["/web/installLog.php"] = r => Missing(r, "game_id", "time", "sign") ?? "{\"code\":0}";
             Api["/pcweb/log/dot"] = r => Missing(r, "appid", "event", "time", "sign") ?? "{\"code\":0}";
